@@ -82,9 +82,9 @@ namespace Garlanix.EventTracing.Shim
         public static Int32 AddEventWithAttributes(String event_name, Int32 event_type, Int32 trace_id, Dictionary<String, String> attributes)
         {
             var event_json = "{";
-            event_json = event_json + "\"name\":\"" + event_name + "\",";
+            event_json = event_json + "\"name\":\"" + EscapeJson(event_name) + "\",";
             event_json = event_json + "\"type\":" + event_type.ToString() + ",";
-            event_json = event_json + "\"trace_id\":" + trace_id.ToString() + ",";
+            event_json = event_json + "\"trace_id\":" + trace_id.ToString();
 
             // A null dictionary throws here. The attributes object is written only when it has
             // entries.
@@ -92,7 +92,7 @@ namespace Garlanix.EventTracing.Shim
             {
                 // The first flag places commas between pairs only.
                 var first = true;
-                event_json += "\"attributes\":{";
+                event_json += ",\"attributes\":{";
                 foreach (var pair in attributes)
                 {
                     if (!first)
@@ -101,7 +101,7 @@ namespace Garlanix.EventTracing.Shim
                     }
 
                     // Every attribute value is written as a JSON string, whatever its content.
-                    event_json += "\"" + pair.Key + "\":\"" + pair.Value + "\"";
+                    event_json += "\"" + EscapeJson(pair.Key) + "\":\"" + EscapeJson(pair.Value) + "\"";
                     first = false;
                 }
 
@@ -110,6 +110,12 @@ namespace Garlanix.EventTracing.Shim
 
             event_json += "}";
             return AddEventString(event_json);
+        }
+
+        /// <summary> Escapes the backslashes and quotes of a JSON string value; null stays null.</summary>
+        private static String EscapeJson(String text)
+        {
+            return text?.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }

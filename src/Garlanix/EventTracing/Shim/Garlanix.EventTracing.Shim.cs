@@ -154,19 +154,19 @@ public class EventTracing
         // attributes block.
         var jsonEvent = "{";
 
-        // The name is inserted exactly as given between quotes, without escaping.
-        jsonEvent = jsonEvent + "\"eventName\": \"" + event_name + "\",";
+        // The name is inserted between quotes, with its quotes and backslashes escaped.
+        jsonEvent = jsonEvent + "\"eventName\": \"" + EscapeJson(event_name) + "\",";
 
         // Type and id are written as bare numbers, not quoted strings.
         jsonEvent = jsonEvent + "\"eventType\": " + event_type.ToString() + ",";
 
-        jsonEvent = jsonEvent + "\"eventId\": " + trace_id.ToString() + ",";
+        jsonEvent = jsonEvent + "\"eventId\": " + trace_id.ToString();
 
         // A null dictionary throws NullReferenceException here; an empty one leaves out the
         // eventAttributes key entirely.
         if (attributes.Count > 0)
         {
-            jsonEvent += "\"eventAttributes\": {";
+            jsonEvent += ",\"eventAttributes\": {";
             // Pairs are written in the dictionary's enumeration order.
             foreach (var attr in attributes)
             {
@@ -179,7 +179,7 @@ public class EventTracing
 
                 // Keys and values are both written inside quotes, so every attribute value reaches
                 // the native side as a string.
-                jsonEvent = jsonEvent + "\"" + attr.Key + "\":\"" + attr.Value + "\"";
+                jsonEvent = jsonEvent + "\"" + EscapeJson(attr.Key) + "\":\"" + EscapeJson(attr.Value) + "\"";
                 addStart = false;
             }
 
@@ -193,6 +193,12 @@ public class EventTracing
         // "Start","eventType": 1,"eventId": 7,"eventAttributes": {"k":"v"}}. The native status is
         // returned unchanged, with a negative value meaning an error.
         return AddEventString(jsonEvent);
+    }
+
+    /// <summary> Escapes the backslashes and quotes of a JSON string value; null stays null.</summary>
+    private static String EscapeJson(String text)
+    {
+        return text?.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 }
 

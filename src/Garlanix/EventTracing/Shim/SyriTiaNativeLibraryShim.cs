@@ -99,15 +99,15 @@ namespace Garlanix.EventTracing.Shim
 
             var event_json = EVENTS_ARRAY_JSON_BEGIN;
 
-            event_json += $"{{{JSON_NAME}:{JSON_START_VALUE}{event_name}{JSON_END_VALUE},";
+            event_json += $"{{{JSON_NAME}:{JSON_START_VALUE}{EscapeJson(event_name)}{JSON_END_VALUE},";
 
             event_json += JSON_EVENT_TYPE + ":" + event_type.ToString() + ",";
 
-            event_json += JSON_TRACE_ID + ":" + trace_id.ToString() + ",";
+            event_json += JSON_TRACE_ID + ":" + trace_id.ToString();
 
             if (attributes.Count > 0)
             {
-                event_json += JSON_ATTRIBUTES_BEGIN;
+                event_json += "," + JSON_ATTRIBUTES_BEGIN;
 
                 foreach(var kv in attributes)
                 {
@@ -116,7 +116,7 @@ namespace Garlanix.EventTracing.Shim
                         event_json += ",";
                     }
 
-                    event_json += JSON_ATTRIBUTE_DELIMITER + kv.Key + JSON_ATTRIBUTE_KEY_VALUE_DELIMITER + kv.Value + JSON_ATTRIBUTE_DELIMITER;
+                    event_json += JSON_ATTRIBUTE_DELIMITER + EscapeJson(kv.Key) + JSON_ATTRIBUTE_KEY_VALUE_DELIMITER + EscapeJson(kv.Value) + JSON_ATTRIBUTE_DELIMITER;
 
                     first = false;
                 }
@@ -127,6 +127,12 @@ namespace Garlanix.EventTracing.Shim
             event_json += JSON_EVENT_END;
 
             return EventTracing.AddEventString(event_json);
+        }
+
+        /// <summary> Escapes the backslashes and quotes of a JSON string value; null stays null.</summary>
+        private static String EscapeJson(String text)
+        {
+            return text?.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         #endregion
