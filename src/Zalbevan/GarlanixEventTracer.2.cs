@@ -120,6 +120,9 @@ namespace Zalbevan
                 }
                 else
                 {
+                    // A new native instance starts with tracing and log writing off.
+                    this.IsTracingEnabled = false;
+                    this.IsLoggingEnabled = false;
                     Logger.Trace($"{nameof(GarlanixEventTracer)} instance destroyed");
                 }
             }
@@ -199,7 +202,7 @@ namespace Zalbevan
 
                     ok = this.IsSuccess(result, nameof(EventTracing.StartLogWriting));
 
-                    this.IsLoggingEnabled = true;
+                    this.IsLoggingEnabled = ok;
                 }
                 else if ((enableLogging == false) && this.IsLoggingEnabled)
                 {

@@ -112,6 +112,9 @@ namespace Zalbevan
                     return false;
                 }
 
+                // A new native instance starts with tracing and log writing off.
+                this.IsTracingEnabled = false;
+                this.IsLoggingEnabled = false;
                 Log.Trace("GarlanixEventTracer instance successfully destroyed.");
                 return !this.IsCreated;
             }
@@ -179,8 +182,8 @@ namespace Zalbevan
                 if (enableLogging && !this.IsLoggingEnabled)
                 {
                     result = EventTracing.StartLogWriting();
-                    this.IsLoggingEnabled = true;
                     ok = this.IsSuccess(result, "Start log writing");
+                    this.IsLoggingEnabled = ok;
                 }
                 else if (!enableLogging && this.IsLoggingEnabled)
                 {

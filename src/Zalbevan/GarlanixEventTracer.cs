@@ -143,6 +143,10 @@ public sealed class GarlanixEventTracer : IDisposable
                 return false;
             }
 
+            // A new native instance starts with tracing and log writing off.
+            this.IsTracingEnabled = false;
+            this.IsLoggingEnabled = false;
+
             Logger.Trace("GarlanixEventTracer::Destroy - Instance of the native event tracer successfully destroyed.");
         }
         catch (Exception ex)
@@ -225,16 +229,16 @@ public sealed class GarlanixEventTracer : IDisposable
                 status = Garlanix.EventTracing.Shim.EventTracing.StartLogWriting();
                 success = this.IsSuccess(status, "GarlanixEventTracer::StartLogWriting");
 
-                // The flag is set whatever the status, so a later call with enableLogging true
-                // does not call StartLogWriting again.
-                this.IsLoggingEnabled = true;
+                // The flag is set only on success, so a later call with enableLogging true tries
+                // StartLogWriting again.
+                this.IsLoggingEnabled = success;
             }
             else if (!enableLogging && this.IsLoggingEnabled)
             {
                 status = Garlanix.EventTracing.Shim.EventTracing.StopLogWriting();
                 success = this.IsSuccess(status, "GarlanixEventTracer::StopLogWriting");
 
-                // Cleared whatever the status, in the same way as the start branch.
+                // Cleared whatever the status.
                 this.IsLoggingEnabled = false;
             }
 
