@@ -93,9 +93,12 @@ internal class NativeLibraryRegistry
     /// </summary>
     private IntPtr DllImportResolver(String libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
-        if (this._libraryHandles.TryGetValue(libraryName, out var handle))
+        lock (this._lock)
         {
-            return handle;
+            if (this._libraryHandles.TryGetValue(libraryName, out var handle))
+            {
+                return handle;
+            }
         }
 
         Logger.Warning("Native library '" + libraryName + "' is not registered");

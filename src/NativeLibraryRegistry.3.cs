@@ -101,10 +101,13 @@ internal class NativeLibraryRegistry
 
     private IntPtr DllImportResolver(String libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
-        if (this._imports.TryGetValue(libraryName, out var imported))
+        lock (this._lock)
         {
-            // The same handle is returned for every assembly that asks for this name.
-            return imported;
+            if (this._imports.TryGetValue(libraryName, out var imported))
+            {
+                // The same handle is returned for every assembly that asks for this name.
+                return imported;
+            }
         }
 
         Log.Warning("Failed to resolve imported library '" + libraryName + "'.");

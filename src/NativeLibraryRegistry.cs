@@ -142,10 +142,13 @@ internal class NativeLibraryRegistry
     private IntPtr DllImportResolver(String libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
         // The name is the DllImport string as written, so it must match a registered libraryName
-        // apart from case.
-        if (_libraryMap.TryGetValue(libraryName, out var nativeLibrary))
+        // apart from case. The map is read under the lock that guards its writes.
+        lock (_locker)
         {
-            return nativeLibrary;
+            if (_libraryMap.TryGetValue(libraryName, out var nativeLibrary))
+            {
+                return nativeLibrary;
+            }
         }
 
         Logger.Warning($"DllImportResolver could not find {libraryName}.");
