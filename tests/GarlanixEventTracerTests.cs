@@ -54,8 +54,23 @@ public sealed class GarlanixEventTracerTests : IDisposable
         Assert.True(EventTracing.AddEventWithAttributes("Idle", 4, 9, new Dictionary<String, String>()) >= 0);
 
         Assert.True(tracer.TryGetEvents(out var events));
-        Assert.StartsWith("[{\"eventName\": \"Idle\",\"eventType\": 4,\"eventId\": 9", events);
-        Assert.DoesNotContain("eventAttributes", events);
+        Assert.Equal("[{\"eventName\": \"Idle\",\"eventType\": 4,\"eventId\": 9}]", events);
+    }
+
+    [Fact]
+    public void QuotesAndBackslashesInEventTextAreEscaped()
+    {
+        using var tracer = new GarlanixEventTracer(this._root);
+        Assert.True(tracer.EnableTracing(true, false));
+
+        var attributes = new Dictionary<String, String> { ["path \"a\""] = "C:\\logs\\" };
+        Assert.True(EventTracing.AddEventWithAttributes("Say \"hi\"", 4, 9, attributes) >= 0);
+
+        Assert.True(tracer.TryGetEvents(out var events));
+        using var document = System.Text.Json.JsonDocument.Parse(events);
+        var saved = document.RootElement[0];
+        Assert.Equal("Say \"hi\"", saved.GetProperty("eventName").GetString());
+        Assert.Equal("C:\\logs\\", saved.GetProperty("eventAttributes").GetProperty("path \"a\"").GetString());
     }
 
     [Fact]
@@ -71,6 +86,23 @@ public sealed class GarlanixEventTracerTests : IDisposable
 
         var logFile = Assert.Single(Directory.GetFiles(Path.Combine(this._root, "EventLog")));
         Assert.Equal(new[] { "{\"eventName\": \"Logged\",\"eventType\": 4,\"eventId\": 1}" }, File.ReadAllLines(logFile));
+    }
+
+    [Fact]
+    public void LogWritingStartsAgainOnARecreatedInstance()
+    {
+        using (var tracer = new GarlanixEventTracer(this._root))
+        {
+            Assert.True(tracer.EnableTracing(true, true));
+            Assert.True(tracer.Destroy());
+            Assert.False(tracer.IsLoggingEnabled);
+
+            Assert.True(tracer.EnableTracing(true, true));
+            Assert.True(tracer.AddEvent("Again", GarlanixEventTracerEventType.Generic, (GarlanixEventTracerEventId)1));
+        }
+
+        var logFile = Assert.Single(Directory.GetFiles(Path.Combine(this._root, "EventLog")));
+        Assert.Equal(new[] { "{\"eventName\": \"Again\",\"eventType\": 4,\"eventId\": 1}" }, File.ReadAllLines(logFile));
     }
 
     [Fact]
