@@ -103,7 +103,7 @@ internal class NativeLibraryRegistry
                 }
 
                 // Register the Dll import resolver for the assembly if required
-                if ((!_libraryAssemblies.Contains(assembly.FullName, StringComparer.OrdinalIgnoreCase)))
+                if (!_libraryAssemblies.Contains(assembly.FullName, StringComparer.OrdinalIgnoreCase))
                 {
                     try
                     {

@@ -176,9 +176,7 @@ public sealed class GarlanixEventTracer : IDisposable
 
             // Both enum values are passed as their raw Int32 numbers.
             var status = Garlanix.EventTracing.Shim.EventTracing.AddEvent(eventName, (Int32)eventType, (Int32)eventId);
-            var success = this.IsSuccess(status, "GarlanixEventTracer::AddEvent");
-
-            return success;
+            return this.IsSuccess(status, "GarlanixEventTracer::AddEvent");
         }
         catch (Exception ex)
         {
