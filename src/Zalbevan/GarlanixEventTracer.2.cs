@@ -66,7 +66,7 @@ namespace Zalbevan
             {
                 if (this.IsCreated)
                 {
-                    Logger.Error($"{"GarlanixEventTracer"} instance is already created");
+                    Logger.Error($"{nameof(GarlanixEventTracer)} instance is already created");
                     return true;
                 }
 
@@ -85,16 +85,16 @@ namespace Zalbevan
 
                 if (!this.IsCreated)
                 {
-                    Logger.Error($"{"GarlanixEventTracer"} instance creation failed");
+                    Logger.Error($"{nameof(GarlanixEventTracer)} instance creation failed");
                 }
                 else
                 {
-                    Logger.Trace($"{"GarlanixEventTracer"} instance created");
+                    Logger.Trace($"{nameof(GarlanixEventTracer)} instance created");
                 }
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, $"{"GarlanixEventTracer"} instance creation failed");
+                Logger.Error(ex, $"{nameof(GarlanixEventTracer)} instance creation failed");
                 return false;
             }
             return this.IsCreated;
@@ -128,7 +128,7 @@ namespace Zalbevan
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, $"{"GarlanixEventTracer"} instance destruction failed");
+                Logger.Error(ex, $"{nameof(GarlanixEventTracer)} instance destruction failed");
                 return false;
             }
 
@@ -322,7 +322,7 @@ namespace Zalbevan
                 return true;
             }
 
-            Logger.Error($"{"GarlanixEventTracer"} function {functionName} failed with code {code} (status {(TraceEventStatuses)code})");
+            Logger.Error($"{nameof(GarlanixEventTracer)} function {functionName} failed with code {code} (status {(TraceEventStatuses)code})");
 
             return false;
         }
