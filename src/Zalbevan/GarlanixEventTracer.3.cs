@@ -67,9 +67,7 @@ namespace Zalbevan
                 
                 // The native create returns nothing, so success is read back from the native
                 // state.
-                var instanceCreated = EventTracing.IsInstanceCreated();
-
-                this.IsCreated = instanceCreated;
+                this.IsCreated = EventTracing.IsInstanceCreated();
 
                 if (!this.IsCreated)
                 {
@@ -102,9 +100,7 @@ namespace Zalbevan
 
                 EventTracing.DestroyInstance();
 
-                var instanceCreated = EventTracing.IsInstanceCreated();
-
-                this.IsCreated = instanceCreated;
+                this.IsCreated = EventTracing.IsInstanceCreated();
 
                 if (this.IsCreated)
                 {
@@ -132,9 +128,7 @@ namespace Zalbevan
                 if (this.IsCreated)
                 {
                     var result = EventTracing.AddEvent(eventName, (Int32)eventType, (Int32)eventId);
-                    var success = this.IsSuccess(result, "Add event");
-                    
-                    return success;
+                    return this.IsSuccess(result, "Add event");
                 }
             }
             catch (Exception ex)
