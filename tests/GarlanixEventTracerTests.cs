@@ -35,7 +35,7 @@ public sealed class GarlanixEventTracerTests : IDisposable
         Assert.True(tracer.AddEvent("Start", GarlanixEventTracerEventType.Lifecycle, (GarlanixEventTracerEventId)1));
         Assert.True(tracer.AddEvent("Click", GarlanixEventTracerEventType.Action, (GarlanixEventTracerEventId)2));
         var attributes = new Dictionary<String, String> { ["a"] = "1", ["b"] = "2" };
-        Assert.True(EventTracing.AddEventWithAttributes("Sync", 5, 3, attributes) >= 0);
+        Assert.True(EventTracing.AddEventWithAttributes("Sync", (Int32)GarlanixEventTracerEventType.GarlanixSync, 3, attributes) >= 0);
 
         Assert.True(tracer.TryGetEvents(out var events));
         Assert.Equal(
@@ -51,7 +51,7 @@ public sealed class GarlanixEventTracerTests : IDisposable
         using var tracer = new GarlanixEventTracer(this._root);
         Assert.True(tracer.EnableTracing(true, false));
 
-        Assert.True(EventTracing.AddEventWithAttributes("Idle", 4, 9, new Dictionary<String, String>()) >= 0);
+        Assert.True(EventTracing.AddEventWithAttributes("Idle", (Int32)GarlanixEventTracerEventType.Generic, 9, new Dictionary<String, String>()) >= 0);
 
         Assert.True(tracer.TryGetEvents(out var events));
         Assert.Equal("[{\"eventName\": \"Idle\",\"eventType\": 4,\"eventId\": 9}]", events);
@@ -64,7 +64,7 @@ public sealed class GarlanixEventTracerTests : IDisposable
         Assert.True(tracer.EnableTracing(true, false));
 
         var attributes = new Dictionary<String, String> { ["path \"a\""] = "C:\\logs\\" };
-        Assert.True(EventTracing.AddEventWithAttributes("Say \"hi\"", 4, 9, attributes) >= 0);
+        Assert.True(EventTracing.AddEventWithAttributes("Say \"hi\"", (Int32)GarlanixEventTracerEventType.Generic, 9, attributes) >= 0);
 
         Assert.True(tracer.TryGetEvents(out var events));
         using var document = System.Text.Json.JsonDocument.Parse(events);
